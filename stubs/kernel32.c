@@ -19,6 +19,7 @@
 
 struct unitat {
     int iso, disc, text, npistes;
+    int64_t mida;                   /* bytes de la imatge en obrir-la */
     int num[100], audio[100], lba[100];
     char titol[100][TEXT], artista[100][TEXT];   /* 0 = àlbum, 1..n = pistes */
     char bin[4096], oberta[4200];
@@ -73,6 +74,7 @@ intptr_t CreateFile(const uint16_t *nom, uint32_t acces, uint32_t comp,
     char var[] = "UNITAT_X";
     const char *img;
     struct unitat *d;
+    struct stat st;
     int fd = -1, c = nom[4], n;
     if (c < 'A' || c > 'Z' || !(var[7] = c, img = getenv(var))) { errno = 2; return -1; }
     d = &u[c - 'A'];
@@ -87,6 +89,7 @@ intptr_t CreateFile(const uint16_t *nom, uint32_t acces, uint32_t comp,
         llegeix_cue(d, img);
     if (d->npistes && access(d->oberta, F_OK) != 0) fd = open(d->bin, O_RDONLY);
     d->disc = fd >= 0;
+    if (d->disc && fstat(fd, &st) == 0) d->mida = st.st_size;
     if (fd < 0) fd = open("/dev/null", O_RDONLY);
     if (fd >= 0 && fd < (int)sizeof lletra) lletra[fd] = c;
     return fd;
@@ -101,13 +104,12 @@ static void msf(uint8_t *p, int lba) {
 int DeviceIoControl(intptr_t h, uint32_t codi, uint8_t *in, int nin,
                     uint8_t *out, int nout, int *ret, void *ov) {
     struct unitat *d;
-    struct stat st;
     char b[100 * TEXT + 100];
     const char *s;
     uint8_t *p;
     int64_t off;
     uint32_t cnt;
-    int i, t, m, leadout, n = 0;
+    int i, t, m, n = 0;
     *ret = 0;
     if (h < 0 || h >= (intptr_t)sizeof lletra || !lletra[h]) return falla(6);
     d = &u[lletra[h] - 'A'];
@@ -120,8 +122,6 @@ int DeviceIoControl(intptr_t h, uint32_t codi, uint8_t *in, int nin,
         return 1;
     }
     if (!d->disc) return falla(21);            /* no preparada: sense disc */
-    fstat(h, &st);
-    leadout = st.st_size / (d->iso ? 2048 : 2352);
     switch (codi) {
     case 0x00024000:                           /* READ_TOC */
         n = 4 + (d->npistes + 1) * 8;
@@ -133,7 +133,7 @@ int DeviceIoControl(intptr_t h, uint32_t codi, uint8_t *in, int nin,
             p = out + 4 + i * 8;
             p[1] = 0x10 | (i < d->npistes && !d->audio[i] ? 4 : 0);
             p[2] = i < d->npistes ? d->num[i] : 0xAA;
-            msf(p + 5, i < d->npistes ? d->lba[i] : leadout);
+            msf(p + 5, i < d->npistes ? d->lba[i] : d->mida / (d->iso ? 2048 : 2352));
         }
         break;
     case 0x00024054:                           /* READ_TOC_EX: CD-TEXT */
@@ -165,7 +165,7 @@ int DeviceIoControl(intptr_t h, uint32_t codi, uint8_t *in, int nin,
         break;
     case 0x0007405C:                           /* DISK_GET_LENGTH_INFO */
         if (nout < 8) return falla(122);
-        n = 8; off = st.st_size; memcpy(out, &off, 8);
+        n = 8; memcpy(out, &d->mida, 8);
         break;
     default:
         return falla(1);
