@@ -276,7 +276,7 @@ static class XDisc {
             int total = end - start;
 
             Stream outS = Console.OpenStandardOutput();
-            long size = (long)total * 2352;
+            long size = (long)total * RAW;
             byte[] hdr = new byte[44];
             Encoding.ASCII.GetBytes("RIFF").CopyTo(hdr, 0);
             BitConverter.GetBytes((uint)(size + 36)).CopyTo(hdr, 4);
