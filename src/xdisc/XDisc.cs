@@ -281,11 +281,11 @@ static class XDisc {
             Encoding.ASCII.GetBytes("RIFF").CopyTo(hdr, 0);
             BitConverter.GetBytes((uint)(size + 36)).CopyTo(hdr, 4);
             Encoding.ASCII.GetBytes("WAVEfmt ").CopyTo(hdr, 8);
-            BitConverter.GetBytes((int)16).CopyTo(hdr, 16);
+            BitConverter.GetBytes(16).CopyTo(hdr, 16);
             BitConverter.GetBytes((short)1).CopyTo(hdr, 20);
             BitConverter.GetBytes((short)2).CopyTo(hdr, 22);
-            BitConverter.GetBytes((int)44100).CopyTo(hdr, 24);
-            BitConverter.GetBytes((int)176400).CopyTo(hdr, 28);
+            BitConverter.GetBytes(44100).CopyTo(hdr, 24);
+            BitConverter.GetBytes(176400).CopyTo(hdr, 28);
             BitConverter.GetBytes((short)4).CopyTo(hdr, 32);
             BitConverter.GetBytes((short)16).CopyTo(hdr, 34);
             Encoding.ASCII.GetBytes("data").CopyTo(hdr, 36);
@@ -342,7 +342,7 @@ static class XDisc {
                 int zeros = 0;
                 int ultim = Environment.TickCount;
                 while (done < total) {
-                    int want = (int)Math.Min((long)buf.Length, total - done);
+                    int want = (int)Math.Min(buf.Length, total - done);
                     int got;
                     try {
                         inS.Position = done;
