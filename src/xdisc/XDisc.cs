@@ -85,12 +85,12 @@ static class XDisc {
     // i, per a les òptiques amb disc, el perfil i la mida del disc.
     static string Drives() {
         List<string> outList = new List<string>();
-        foreach (System.IO.DriveInfo di in System.IO.DriveInfo.GetDrives()) {
+        foreach (DriveInfo di in DriveInfo.GetDrives()) {
             string l = Lletra(di.Name);
-            string tipus = di.DriveType == System.IO.DriveType.CDRom ? "optica"
-                         : di.DriveType == System.IO.DriveType.Removable ? "extraible"
-                         : di.DriveType == System.IO.DriveType.Fixed ? "fix"
-                         : di.DriveType == System.IO.DriveType.Network ? "xarxa" : "altre";
+            string tipus = di.DriveType == DriveType.CDRom ? "optica"
+                         : di.DriveType == DriveType.Removable ? "extraible"
+                         : di.DriveType == DriveType.Fixed ? "fix"
+                         : di.DriveType == DriveType.Network ? "xarxa" : "altre";
             bool llesta = false; string etiq = null, fs = null;
             long total = 0, lliure = 0;
             try { llesta = di.IsReady;
@@ -334,7 +334,7 @@ static class XDisc {
             if (DeviceIoControl(h, IOCTL_DISK_GET_LENGTH_INFO, null, 0, lenb, 8, out ret, IntPtr.Zero))
                 total = BitConverter.ToInt64(lenb, 0);
             if (total <= 0)
-                total = new System.IO.DriveInfo(Lletra(d)).TotalSize;
+                total = new DriveInfo(Lletra(d)).TotalSize;
             using (FileStream inS = new FileStream(h, FileAccess.Read, 1 << 20, false))
             using (FileStream outS = new FileStream(fitxer, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20)) {
                 byte[] buf = new byte[1 << 20];
